@@ -1,0 +1,12 @@
+// Stand-in for Valheim's Recipe: what an item costs and where it is crafted.
+using UnityEngine;
+
+public partial class Recipe : ScriptableObject
+{
+	public ItemDrop m_item;
+	public int m_amount = 1;
+	public bool m_enabled = true;
+	public CraftingStation m_craftingStation;
+	public int m_minStationLevel = 1;
+	public Piece.Requirement[] m_resources = new Piece.Requirement[0];
+}
