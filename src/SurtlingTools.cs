@@ -170,8 +170,8 @@ if(charge==0)
 {
 // The backpack is tried before the hauler cargo. Cargo is null unless this client owns a towed
 // hauler, and then only the backpack counts.
-var source=backpack;var coal=backpack.GetItem("Coal");
-if(coal==null){source=cargo;coal=cargo?.GetItem("Coal");}
+var source=backpack;var coal=backpack.GetItem("Coal",-1,true);
+if(coal==null){source=cargo;coal=cargo?.GetItem("Coal",-1,true);}
 if(coal==null||!source.RemoveItem(coal,1))return false;
 charge=PulsesPerCoal;
 }

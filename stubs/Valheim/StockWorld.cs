@@ -16,7 +16,7 @@ public static partial class StockWorld
 	{
 		("Wood", "Wood", 2f, 50), ("Flint", "Flint", 1f, 50), ("LeatherScraps", "Leather scraps", 0.5f, 50),
 		("Bronze", "Bronze", 1f, 30), ("RoundLog", "Core wood", 2f, 50), ("Iron", "Iron", 1f, 30), ("Stone", "Stone", 2f, 50),
-		("Coal", "Coal", 2f, 50), ("Silver", "Silver", 1f, 30), ("Crystal", "Crystal", 1f, 50), ("BlackMetal", "Black metal", 1f, 30),
+		("Coal", "$item_coal", 2f, 50), ("Silver", "Silver", 1f, 30), ("Crystal", "Crystal", 1f, 50), ("BlackMetal", "Black metal", 1f, 30),
 		("LinenThread", "Linen thread", 0.2f, 50), ("FlametalNew", "Flametal", 1f, 30), ("Blackwood", "Blackwood", 2f, 50),
 		("CharredBone", "Charred bone", 0.5f, 50), ("BlackMarble", "Black marble", 2f, 50), ("Mandible", "Mandible", 1f, 50),
 		("Softtissue", "Soft tissue", 0.5f, 50), ("FineWood", "Fine wood", 2f, 50), ("Resin", "Resin", 0.3f, 50),
