@@ -266,11 +266,12 @@ namespace Solrenia.FieldArtillery
 	{
 		[SerializeField] GameObject bolt;
 		[SerializeField] Transform boltTransform;
+		[SerializeField] Vector3 rest;
 		float loadShownUntil;
 		public bool Busy=>false;
 		public void Initialize(GameObject display)
 		{
-			bolt=display; boltTransform=display.transform; display.SetActive(false);
+			bolt=display; boltTransform=display.transform; rest=boltTransform.localPosition; display.SetActive(false);
 		}
 		public void OnLoadShow()=>loadShownUntil=Time.time+.23f;
 		public void Tick(bool loaded)
@@ -279,7 +280,7 @@ namespace Solrenia.FieldArtillery
 			if(bolt.activeSelf!=loaded) bolt.SetActive(loaded);
 			// After a load, the shot starts 0.115 behind its rest position (0.5 × 0.23) and slides
 			// forward to rest over 0.23 s.
-			if(loaded) boltTransform.localPosition=Vector3.back*(.5f*Mathf.Max(0f,loadShownUntil-Time.time));
+			if(loaded) boltTransform.localPosition=rest+Vector3.back*(.5f*Mathf.Max(0f,loadShownUntil-Time.time));
 		}
 	}
 }
