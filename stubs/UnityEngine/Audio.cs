@@ -35,13 +35,6 @@ namespace UnityEngine
             end = Time.timeAsDouble + clip.length / Math.Max(Math.Abs(pitch), 0.01f);
         }
         public void Stop() => playing = false;
-        public void PlayOneShot(AudioClip clip, float volumeScale = 1f)
-        {
-            if (!clip) return;
-            double until = Time.timeAsDouble + clip.length / Math.Max(Math.Abs(pitch), 0.01f);
-            end = playing ? Math.Max(end, until) : until;
-            playing = true;
-        }
         public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume = 1f)
         {
             if (!clip) return;

@@ -42,7 +42,6 @@ public partial class Object
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Engine.Clone(original, parent, false, position, rotation);
     public static void Destroy(Object obj) => Engine.Destroy(obj);
     public static void Destroy(Object obj, float t) => Engine.DestroyLater(obj, t);
-    public static void DestroyImmediate(Object obj) => Engine.Destroy(obj);
     public static void DontDestroyOnLoad(Object target) { }
     public static T[] FindObjectsOfType<T>() where T : Object => Engine.Live.OfType<T>().Where(o => o && ((Component)(Object)o).go.activeInHierarchy).ToArray();
 }
@@ -159,7 +158,6 @@ public partial struct LayerMask
     public static implicit operator int(LayerMask mask) => mask.value;
     public static implicit operator LayerMask(int intVal) => new LayerMask { value = intVal };
     public static int NameToLayer(string layerName) => layerName == null ? -1 : Array.IndexOf(Names, layerName);
-    public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? Names[layer] ?? "" : "";
     public static int GetMask(params string[] layerNames)
     {
         int mask = 0;
@@ -173,11 +171,9 @@ public static partial class Time
     public static double timeAsDouble { get; internal set; }
     public static float time => (float)timeAsDouble;
     public static double unscaledTimeAsDouble { get; internal set; }
-    public static float unscaledTime => (float)unscaledTimeAsDouble;
     public static float deltaTime { get; internal set; } = 0.02f;
     public static float fixedDeltaTime { get; set; } = 0.02f;
     public static int frameCount { get; internal set; }
-    public static float timeScale { get; set; } = 1f;
 }
 
 public static partial class Debug
@@ -185,5 +181,4 @@ public static partial class Debug
     public static void Log(object message) => Console.WriteLine(message);
     public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
     public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
-    public static void LogException(Exception exception) => Console.Error.WriteLine(exception);
 }

@@ -171,21 +171,11 @@ public partial class AnimationCurve
     public int length => keys.Length;
     public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
         => new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
-    /// <summary>Piecewise-linear between the keys, clamped at the ends.</summary>
-    public float Evaluate(float time)
-    {
-        if (keys.Length == 0) return 0f;
-        if (time <= keys[0].time) return keys[0].value;
-        for (int i = 1; i < keys.Length; i++)
-            if (time <= keys[i].time) return Mathf.Lerp(keys[i - 1].value, keys[i].value, Mathf.InverseLerp(keys[i - 1].time, keys[i].time, time));
-        return keys[keys.Length - 1].value;
-    }
 }
 
 public partial class AnimationEvent
 {
-    public string functionName = "", stringParameter = "";
+    public string stringParameter = "";
     public float floatParameter, time;
-    public int intParameter;
     public Object objectReferenceParameter;
 }

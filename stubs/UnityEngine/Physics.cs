@@ -76,13 +76,12 @@ public partial class CapsuleCollider : Collider
 public partial class MeshCollider : Collider
 {
     public Mesh sharedMesh;
-    public bool convex;
     public override Bounds bounds => sharedMesh ? Engine.WorldBox(transform, sharedMesh.bounds.center, sharedMesh.bounds.extents) : base.bounds;
 }
 
 public static partial class Physics
 {
-    public const int IgnoreRaycastLayer = 4, DefaultRaycastLayers = -5, AllLayers = -1;
+    public const int DefaultRaycastLayers = -5, AllLayers = -1;
     private static readonly HashSet<(int, int)> Ignored = new();
 
     private static List<Collider> Candidates(int layerMask, QueryTriggerInteraction q)
@@ -175,14 +174,10 @@ public partial class Rigidbody : Component
 
     public Vector3 position { get => transform.position; set => transform.position = value; }
     public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-    public void MovePosition(Vector3 position) => transform.position = position;
-    public void MoveRotation(Quaternion rot) => transform.rotation = rot;
-    public void WakeUp() => sleeping = false;
     public void Sleep() { sleeping = true; linearVelocity = angularVelocity = Vector3.zero; }
 
     private Vector3 Change(Vector3 f, ForceMode mode) => mode == ForceMode.Force ? f * (Time.fixedDeltaTime / mass)
         : mode == ForceMode.Acceleration ? f * Time.fixedDeltaTime : mode == ForceMode.Impulse ? f / mass : f;
-    public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) { if (!isKinematic) { linearVelocity += Change(force, mode); sleeping = false; } }
     public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force) { if (!isKinematic) { angularVelocity += Change(torque, mode); sleeping = false; } }
 
     internal void Integrate(float dt)
@@ -204,7 +199,6 @@ public partial class Rigidbody : Component
 public partial struct JointMotor { public float targetVelocity, force; public bool freeSpin; }
 public partial struct JointDrive { public float positionSpring, positionDamper, maximumForce; }
 public partial struct SoftJointLimit { public float limit, bounciness, contactDistance; }
-public partial struct SoftJointLimitSpring { public float spring, damper; }
 
 public partial class Joint : Component
 {
@@ -220,8 +214,7 @@ public partial class HingeJoint : Joint
 }
 public partial class ConfigurableJoint : Joint
 {
-    public ConfigurableJointMotion xMotion, yMotion, zMotion, angularXMotion, angularYMotion, angularZMotion;
+    public ConfigurableJointMotion xMotion, yMotion, zMotion, angularXMotion, angularYMotion;
     public SoftJointLimit linearLimit;
-    public SoftJointLimitSpring linearLimitSpring;
-    public JointDrive xDrive, yDrive, zDrive;
+    public JointDrive xDrive, yDrive;
 }

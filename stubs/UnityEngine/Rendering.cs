@@ -15,16 +15,13 @@ public enum LightRenderMode { Auto, ForcePixel, ForceVertex }
 
 public partial class Mesh : Object
 {
-    private Vector3[] v = new Vector3[0], n = new Vector3[0];
+    private Vector3[] v = new Vector3[0];
     private Vector2[] uv0 = new Vector2[0];
-    private Vector4[] tan = new Vector4[0];
     private List<int[]> subs = new List<int[]> { new int[0] };
 
     public Bounds bounds { get; set; }
     public Vector3[] vertices { get => (Vector3[])v.Clone(); set => v = (Vector3[])value?.Clone() ?? new Vector3[0]; }
-    public Vector3[] normals { get => (Vector3[])n.Clone(); set => n = (Vector3[])value?.Clone() ?? new Vector3[0]; }
     public Vector2[] uv { get => (Vector2[])uv0.Clone(); set => uv0 = (Vector2[])value?.Clone() ?? new Vector2[0]; }
-    public Vector4[] tangents { get => (Vector4[])tan.Clone(); set => tan = (Vector4[])value?.Clone() ?? new Vector4[0]; }
     public int[] triangles
     {
         get => subs.SelectMany(s => s).ToArray();
@@ -50,40 +47,9 @@ public partial class Mesh : Object
         foreach (var p in v) b.Encapsulate(p);
         bounds = b;
     }
-    public void RecalculateNormals()
-    {
-        var sum = new Vector3[v.Length];
-        foreach (var s in subs)
-            for (int i = 0; i + 2 < s.Length; i += 3)
-            {
-                var face = Vector3.Cross(v[s[i + 1]] - v[s[i]], v[s[i + 2]] - v[s[i]]);
-                sum[s[i]] += face; sum[s[i + 1]] += face; sum[s[i + 2]] += face;
-            }
-        n = sum.Select(x => x.normalized).ToArray();
-    }
-    public void RecalculateTangents()
-    {
-        var sum = new Vector3[v.Length];
-        if (uv0.Length == v.Length)
-            foreach (var s in subs)
-                for (int i = 0; i + 2 < s.Length; i += 3)
-                {
-                    int a = s[i], b = s[i + 1], c = s[i + 2];
-                    Vector3 e1 = v[b] - v[a], e2 = v[c] - v[a];
-                    Vector2 d1 = uv0[b] - uv0[a], d2 = uv0[c] - uv0[a];
-                    float r = d1.x * d2.y - d2.x * d1.y;
-                    if (Math.Abs(r) < 1e-12f) continue;
-                    var t = (e1 * d2.y - e2 * d1.y) / r;
-                    sum[a] += t; sum[b] += t; sum[c] += t;
-                }
-        tan = new Vector4[v.Length];
-        for (int i = 0; i < v.Length; i++)
-        {
-            var normal = i < n.Length ? n[i] : Vector3.zero;
-            var t = (sum[i] - normal * Vector3.Dot(normal, sum[i])).normalized;
-            tan[i] = new Vector4(t.x, t.y, t.z, 1f);
-        }
-    }
+    // Nothing is shaded here, so normals and tangents are not kept.
+    public void RecalculateNormals() { }
+    public void RecalculateTangents() { }
     internal override Object Copy()
     {
         var m = (Mesh)base.Copy();
@@ -135,7 +101,6 @@ public partial class Material : Object
     public Texture GetTexture(string name) => textures.TryGetValue(name, out var t) ? t : null;
     public void EnableKeyword(string keyword) => keywords.Add(keyword);
     public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-    public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
 }
 
 public partial class Texture : Object
@@ -233,15 +198,13 @@ public partial class ParticleSystemRenderer : Renderer { }
 public partial class LineRenderer : Renderer
 {
     [SerializeField] private Vector3[] points = { Vector3.zero, Vector3.forward };
-    public float startWidth = 1f, endWidth = 1f, widthMultiplier = 1f;
+    public float endWidth = 1f, widthMultiplier = 1f;
     public Color startColor = Color.white, endColor = Color.white;
-    public bool useWorldSpace = true, loop;
-    public int numCapVertices, numCornerVertices;
+    public bool loop;
+    public int numCapVertices;
     public int positionCount { get => points.Length; set => Array.Resize(ref points, Math.Max(0, value)); }
     public void SetPosition(int index, Vector3 position) => points[index] = position;
     public Vector3 GetPosition(int index) => points[index];
-    public void SetPositions(Vector3[] positions) => Array.Copy(positions, points, Math.Min(positions.Length, points.Length));
-    public int GetPositions(Vector3[] positions) { int k = Math.Min(positions.Length, points.Length); Array.Copy(points, positions, k); return k; }
 }
 
 public partial class Light : Behaviour

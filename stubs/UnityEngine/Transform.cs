@@ -73,12 +73,10 @@ public partial class Transform : Component, IEnumerable
         if (!(p is null)) vector = p.InverseTransformVector(vector);
         return Div(Quaternion.Inverse(lr) * vector, ls);
     }
-    public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
     public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
     private static Vector3 Div(Vector3 a, Vector3 b) => new Vector3(b.x == 0 ? 0 : a.x / b.x, b.y == 0 ? 0 : a.y / b.y, b.z == 0 ? 0 : a.z / b.z);
 
     public Transform root => p is null ? this : p.root;
-    public int childCount => children.Count;
     public Transform GetChild(int index) => children[index];
     public Transform Find(string n)
     {

@@ -89,5 +89,4 @@ public static partial class ZInput
 
     public static bool GetButton(string name) => s_buttons.TryGetValue(name, out var button) && button.held;
     public static bool GetButtonDown(string name) => s_buttons.TryGetValue(name, out var button) && button.held && Time.frameCount - button.changed <= 1;
-    public static bool GetButtonUp(string name) => s_buttons.TryGetValue(name, out var button) && !button.held && Time.frameCount - button.changed <= 1;
 }

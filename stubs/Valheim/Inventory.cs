@@ -20,7 +20,6 @@ public partial class Inventory
 	public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
 	public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
 	public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
-	public bool HaveItem(string name) => m_inventory.Exists(item => item.m_shared.m_name == name);
 
 	public float GetTotalWeight()
 	{

@@ -102,7 +102,6 @@ public partial class ItemDrop : MonoBehaviour
 			public bool m_questItem;
 			public bool m_useDurability;
 			public string m_ammoType = "";
-			public string m_setName = "";
 			public HitData.DamageTypes m_damages;
 			public HitData.DamageTypes m_damagesPerLevel;
 			public float m_attackForce = 30f;
@@ -115,7 +114,6 @@ public partial class ItemDrop : MonoBehaviour
 		}
 
 		public int m_stack = 1;
-		public float m_durability = 100f;
 		public int m_quality = 1;
 		public int m_variant;
 		public int m_worldLevel;

@@ -37,7 +37,4 @@ public partial class ObjectDB : MonoBehaviour
 	public GameObject GetItemPrefab(string name) => GetItemPrefab(name.GetStableHashCode());
 
 	public GameObject GetItemPrefab(int hash) => m_itemByHash.TryGetValue(hash, out GameObject item) ? item : null;
-
-	public Recipe GetRecipe(ItemDrop.ItemData item) =>
-		m_recipes.Find(recipe => recipe != null && recipe.m_item != null && recipe.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name);
 }

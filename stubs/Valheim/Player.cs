@@ -128,7 +128,6 @@ public partial class Player : Humanoid
     public Transform GetAttachPoint() => m_attachPoint;
 
     public void StartDoodadControl(IDoodadController shipControl) => m_doodadController = shipControl;
-    public IDoodadController GetDoodadController() => m_doodadController;
 
     public void StopDoodadControl()
     {

@@ -35,11 +35,6 @@ public partial class ZNetView : MonoBehaviour
 	public bool IsOwner() => IsValid() && m_zdo.IsOwner();
 	public ZDO GetZDO() => m_zdo;
 
-	public void ClaimOwnership()
-	{
-		if (IsValid() && !IsOwner()) m_zdo.SetOwner(ZDOMan.GetSessionID());
-	}
-
 	public void Destroy()
 	{
 		if (IsValid()) ZDOMan.instance.DestroyZDO(m_zdo);
@@ -53,7 +48,6 @@ public partial class ZNetView : MonoBehaviour
 		m_functions[name.GetStableHashCode()] = (sender, args) => f(sender, Arg<T>(args, 0), Arg<U>(args, 1));
 	public void Register<T, U, V>(string name, Action<long, T, U, V> f) =>
 		m_functions[name.GetStableHashCode()] = (sender, args) => f(sender, Arg<T>(args, 0), Arg<U>(args, 1), Arg<V>(args, 2));
-	public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
 	private static T Arg<T>(object[] args, int index) => args[index] is ZPackage package ? (T)(object)new ZPackage(package) : (T)args[index];
 

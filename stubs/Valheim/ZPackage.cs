@@ -24,12 +24,6 @@ public partial class ZPackage
 
 	private T Read<T>() => (T)m_values[m_read++];
 	public int ReadInt() => Read<int>();
-	public long ReadLong() => Read<long>();
-	public float ReadSingle() => Read<float>();
-	public bool ReadBool() => Read<bool>();
-	public string ReadString() => Read<string>();
 	public Vector3 ReadVector3() => Read<Vector3>();
-	public Quaternion ReadQuaternion() => Read<Quaternion>();
 	public ZDOID ReadZDOID() => Read<ZDOID>();
-	public ZPackage ReadPackage() => new ZPackage(Read<ZPackage>());
 }
