@@ -176,6 +176,5 @@ public partial class AnimationCurve
 public partial class AnimationEvent
 {
     public string stringParameter = "";
-    public float floatParameter, time;
     public Object objectReferenceParameter;
 }

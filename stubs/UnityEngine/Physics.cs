@@ -197,15 +197,14 @@ public partial class Rigidbody : Component
 }
 
 public partial struct JointMotor { public float targetVelocity, force; public bool freeSpin; }
-public partial struct JointDrive { public float positionSpring, positionDamper, maximumForce; }
-public partial struct SoftJointLimit { public float limit, bounciness, contactDistance; }
+public partial struct SoftJointLimit { public float limit; }
 
 public partial class Joint : Component
 {
     public Rigidbody connectedBody;
     public Vector3 anchor, connectedAnchor, axis = Vector3.right;
-    public float breakForce = float.PositiveInfinity, breakTorque = float.PositiveInfinity;
-    public bool autoConfigureConnectedAnchor = true, enableCollision;
+    public float breakForce = float.PositiveInfinity;
+    public bool autoConfigureConnectedAnchor = true;
 }
 public partial class HingeJoint : Joint
 {
@@ -214,7 +213,6 @@ public partial class HingeJoint : Joint
 }
 public partial class ConfigurableJoint : Joint
 {
-    public ConfigurableJointMotion xMotion, yMotion, zMotion, angularXMotion, angularYMotion;
+    public ConfigurableJointMotion xMotion, yMotion, zMotion;
     public SoftJointLimit linearLimit;
-    public JointDrive xDrive, yDrive;
 }

@@ -198,10 +198,9 @@ public partial class ParticleSystemRenderer : Renderer { }
 public partial class LineRenderer : Renderer
 {
     [SerializeField] private Vector3[] points = { Vector3.zero, Vector3.forward };
-    public float endWidth = 1f, widthMultiplier = 1f;
+    public float widthMultiplier = 1f;
     public Color startColor = Color.white, endColor = Color.white;
     public bool loop;
-    public int numCapVertices;
     public int positionCount { get => points.Length; set => Array.Resize(ref points, Math.Max(0, value)); }
     public void SetPosition(int index, Vector3 position) => points[index] = position;
     public Vector3 GetPosition(int index) => points[index];
