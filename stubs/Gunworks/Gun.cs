@@ -36,7 +36,6 @@ namespace Gunworks
         public long User => Valid ? m_nview.GetZDO().GetLong(Spec.Keys + "_user", 0L) : 0L;
         public int Rounds => Valid ? m_nview.GetZDO().GetInt(Spec.Keys + "_rounds", 0) : 0;
         public bool Busy => Extras.Any(extra => extra.Busy);
-        public float Heat => heat;
         private bool Valid => m_nview && m_nview.IsValid() && Spec != null;
         private IGunExtra[] Extras => extras ?? (extras = GetComponents<IGunExtra>());
         private bool Infinite => Spec.Fire.InfiniteAmmo?.Invoke() == true;
