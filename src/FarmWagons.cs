@@ -382,9 +382,10 @@ namespace Solrenia.FieldArtillery
 			float traveled = Vector3.Dot(step, forward);
 			// A heading change over 18 degrees in one step, or a jump over 2 m, drops the distance
 			// built up so far. No rows are laid across sharp turns or teleports.
-			if (Mathf.Abs(Mathf.DeltaAngle(lastTurn, turn)) > 18f || step.sqrMagnitude > 4f)
+			float turned = Mathf.Abs(Mathf.DeltaAngle(lastTurn, turn));
+			lastTurn = turn;
+			if (turned > 18f || step.sqrMagnitude > 4f)
 			{
-				lastTurn = turn;
 				advance = 0f;
 				return;
 			}

@@ -211,10 +211,10 @@ public class FarmTests
         });
         var (player, plow) = Tow("solrenia_bronze_plow", at);
         plow.GetComponent<Rigidbody>().isKinematic = true;
-        void Drive(float z, float yaw = 0f)
+        void Drive(float z, float yaw = 0f, float x = 0f)
         {
             var heading = Quaternion.Euler(0f, yaw, 0f);
-            plow.transform.SetPositionAndRotation(at + new Vector3(0f, 0f, z) + heading * Vector3.forward * 1.9f, heading);
+            plow.transform.SetPositionAndRotation(at + new Vector3(x, 0f, z) + heading * Vector3.forward * 1.9f, heading);
             player.transform.position = plow.m_attachPoint.position - plow.m_attachOffset;
             player.GetComponent<Rigidbody>().linearVelocity = heading * Vector3.forward * 3f;
             Engine.Step();
@@ -223,6 +223,16 @@ public class FarmTests
         Drive(5.75f, 30f);
         Assert.Equal(new[] { 0.8f, 4.8f }, packets.Select(points => Mathf.Round(points.Average(p => p.z) * 100f) / 100f));
         Assert.All(packets, points => Assert.Equal(new[] { -4.5f, -2.7f, -0.9f, 0.9f, 2.7f, 4.5f }, points.Select(p => Mathf.Round(p.x * 100f) / 100f)));
+
+        // A gentle curve of 12 m radius, 0.25 m a step, turns 41 degrees in all: a row set still every 0.8 m.
+        packets.Clear();
+        for (int i = 0; i <= 34; i++)
+        {
+            float angle = i * 0.25f / 12f;
+            Drive(6f + 12f * Mathf.Sin(angle), angle * Mathf.Rad2Deg, 12f - 12f * Mathf.Cos(angle));
+        }
+        var centers = packets.Select(points => points.Aggregate(Vector3.zero, (sum, p) => sum + p) / points.Length).ToArray();
+        Assert.Equal(Enumerable.Repeat(0.8f, 9), centers.Skip(1).Select((c, i) => Mathf.Round(Vector3.Distance(c, centers[i]) * 100f) / 100f));
     }
 
     [Fact]
