@@ -160,6 +160,7 @@ namespace Solrenia.FieldArtillery
             }
             // Runs after the new items are added and before MakeAmmo looks items up by name.
             updateRegisters(__instance);
+            // "solrenia_light_ammo" is the Flint Bolt; the Light Ammo that the guns take is the Maxim's belt.
             MakeAmmo(__instance, "solrenia_light_ammo", BoltAmmo);
             MakeAmmo(__instance, "solrenia_bronze_bolt", BoltAmmo);
             MakeAmmo(__instance, "bf_maxim_belt", LightAmmo);
