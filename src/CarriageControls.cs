@@ -59,8 +59,8 @@ public sealed class CarriageControls : MonoBehaviour
     internal static HarmonyMethod Method(string name) => new HarmonyMethod(typeof(CarriageControls), name);
 
     private static bool Supported(string prefab) => prefab is
-        "solrenia_flint_ballista" or "solrenia_flametal_pak40" or "solrenia_bronze_polybolos" or
-        "solrenia_iron_cannon" or "solrenia_silver_puckle" or "solrenia_blackmetal_gatling" or "bf_maxim";
+        Plugin.Ballista or LateArsenal.Pak or Plugin.Polybolos or
+        IronCannon.Prefab or LateArsenal.Puckle or LateArsenal.Gatling or LateArsenal.Maxim;
 
     private static void Configure(GameObject __result)
     {
@@ -459,7 +459,7 @@ public sealed class CarriageControls : MonoBehaviour
     {
         var carriage = Controls(__instance);
         if (!carriage || carriage.gun?.Spec?.Feed is not { } spec) return;
-        var round = carriage.gun.m_prefab is "solrenia_flint_ballista" or "solrenia_bronze_polybolos"
+        var round = carriage.gun.m_prefab is Plugin.Ballista or Plugin.Polybolos
             ? "Flint or Bronze Bolt" : spec.Item.Name;
         // Full means one more item would pass the maximum. Example: 8 rounds, 4 per item, maximum
         // 10 gives 12 > 10.

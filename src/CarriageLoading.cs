@@ -107,7 +107,7 @@ namespace Solrenia.FieldArtillery
             }
 
             // These two carriages also take Bronze Bolt in place of their listed ammunition.
-            bool backed = gun.m_prefab is "solrenia_flint_ballista" or "solrenia_bronze_polybolos";
+            bool backed = gun.m_prefab is Plugin.Ballista or Plugin.Polybolos;
             string ammo = feed.Spec.Item.Name;
             var inventory = player.GetInventory();
             if (selected != null && selected.m_shared.m_name != ammo && !(backed && selected.m_shared.m_name == "Bronze Bolt"))

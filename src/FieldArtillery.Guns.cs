@@ -181,13 +181,11 @@ namespace Solrenia.FieldArtillery
 
         private static void SetVanillaAudio(Gun __instance)
         {
-            // These prefab names are literals. The first two must stay equal to Plugin.Ballista
-            // and Plugin.Polybolos, or those guns keep their own audio.
             string sound = __instance.m_prefab switch
             {
-                "solrenia_flint_ballista" or "solrenia_bronze_polybolos" => "sfx_arbalest_fire",
-                "solrenia_silver_puckle" => "sfx_firework_explode",
-                "solrenia_flametal_pak40" => "sfx_staff_grenade_cast",
+                Plugin.Ballista or Plugin.Polybolos => "sfx_arbalest_fire",
+                LateArsenal.Puckle => "sfx_firework_explode",
+                LateArsenal.Pak => "sfx_staff_grenade_cast",
                 _ => null
             };
             if (sound == null) return;

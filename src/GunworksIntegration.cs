@@ -84,7 +84,7 @@ namespace Solrenia.FieldArtillery
             || !db.m_recipes.Any(recipe => recipe != null && recipe.m_item != null && recipe.m_item.gameObject == item);
 
         private static bool SemiAuto(Gun gun) =>
-            gun.m_prefab == "solrenia_bronze_polybolos" || gun.m_prefab == "solrenia_silver_puckle";
+            gun.m_prefab == Plugin.Polybolos || gun.m_prefab == LateArsenal.Puckle;
 
         private static void BeforeTrigger(Gun __instance, ref bool down)
         {

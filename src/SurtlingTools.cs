@@ -24,7 +24,7 @@ public Tool(string id,string mesh,string name,string target,(string,int)[] cost)
 Id=id;Mesh=mesh;Name=name;Target=target;Hash=id.GetStableHashCode();Cost=cost;
 }
 }
-private static readonly Tool[] Tools=[new("solrenia_surtling_chainsaw","surtling-chainsaw","Surtling Chainsaw","trees and logs",[("Iron",18),("RoundLog",8),("Bronze",4),("SurtlingCore",5)]),new("solrenia_surtling_drill","surtling-drill","Surtling Drill","rock and ore",[("Iron",20),("RoundLog",6),("Bronze",6),("SurtlingCore",6)])];
+private static readonly Tool[] Tools=[new(Chainsaw,"surtling-chainsaw","Surtling Chainsaw","trees and logs",[("Iron",18),("RoundLog",8),("Bronze",4),("SurtlingCore",5)]),new(Drill,"surtling-drill","Surtling Drill","rock and ore",[("Iron",20),("RoundLog",6),("Bronze",6),("SurtlingCore",6)])];
 private static readonly (string Item,int Amount)[] HaulerCost=[("FineWood",24),("BronzeNails",20),("Resin",12),("SurtlingCore",2)];
 private static readonly Dictionary<int,Tool> ToolsByHash=Tools.ToDictionary(tool=>tool.Hash);
 private static Transform holder;
