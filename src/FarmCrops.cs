@@ -35,7 +35,7 @@ namespace Solrenia.FieldArtillery
 
         /// <summary>
         /// Only single-seed crops that need cultivated ground, stand free, have a grow radius under
-        /// about 1.62 and ripen into something pickable are handled by wagons.
+        /// 0.9 of RowSpacing (1.62) and ripen into something pickable are handled by wagons.
         /// </summary>
         internal static void ReadCultivator(ObjectDB db)
         {
@@ -52,7 +52,7 @@ namespace Solrenia.FieldArtillery
                 var piece = entry.GetComponent<Piece>();
                 var plant = entry.GetComponent<Plant>();
                 if (plant == null || piece == null || !plant.m_needCultivatedGround || plant.m_attachDistance > 0.0f ||
-                    plant.m_growRadius >= 1.6199999f || piece.m_resources.Length != 1 || piece.m_resources[0].m_amount != 1 ||
+                    plant.m_growRadius >= FarmWagons.RowSpacing * 0.9f || piece.m_resources.Length != 1 || piece.m_resources[0].m_amount != 1 ||
                     piece.m_resources[0].m_resItem == null ||
                     !plant.m_grownPrefabs.Any(grown => grown != null && grown.GetComponent<Pickable>() != null))
                 {
@@ -133,7 +133,7 @@ namespace Solrenia.FieldArtillery
         {
             // Half extents give a box about 10.8 m across, 4.3 m tall and 1.9 m long, turned to
             // face the heading; hits beyond the 128-slot buffer are ignored that frame.
-            int count = Physics.OverlapBoxNonAlloc(center + Vector3.up * 0.12f, new Vector3(5.3999996f, 2.15f, 0.95f),
+            int count = Physics.OverlapBoxNonAlloc(center + Vector3.up * 0.12f, new Vector3(FarmWagons.Rows * FarmWagons.RowSpacing * 0.5f, 2.15f, 0.95f),
                 HitColliders, Quaternion.LookRotation(heading), plantingMask, QueryTriggerInteraction.Collide);
             Seen.Clear();
             // Expired entries are pruned at most every three seconds so the map doesn't grow with

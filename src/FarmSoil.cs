@@ -108,7 +108,7 @@ namespace Solrenia.FieldArtillery
                     if (!Batches.TryGetValue(compiler, out var batch))
                     {
                         Batches.Add(compiler,
-                            batch = BatchPool.Count > 0 ? BatchPool.Pop() : new List<Vector3>(6));
+                            batch = BatchPool.Count > 0 ? BatchPool.Pop() : new List<Vector3>(FarmWagons.Rows));
                     }
                     batch.Add(point);
                 }
@@ -158,7 +158,7 @@ namespace Solrenia.FieldArtillery
             var wagon = packet.ReadZDOID();
             int count = packet.ReadInt();
             // The count is checked before any point is read.
-            if (count < 1 || count > 6)
+            if (count < 1 || count > FarmWagons.Rows)
             {
                 return;
             }
@@ -188,7 +188,7 @@ namespace Solrenia.FieldArtillery
             map.Poke(1, true);
             // Grass is cleared within 10.8 m of the mean accepted point, e.g. (0,0,0) and (2,0,0)
             // give (1,0,0).
-            ClutterSystem.instance?.ResetGrass(applied / accepted, 10.799999f);
+            ClutterSystem.instance?.ResetGrass(applied / accepted, FarmWagons.Rows * FarmWagons.RowSpacing);
         }
     }
 }

@@ -162,7 +162,7 @@ if(!__instance.IsDead()&&!__instance.IsTeleporting()&&Time.time>=input.NextColle
 /// - 1. A fresh Coal gives 8, the first pulse stores 7, and 0 means the next pulse must burn Coal.
 /// Any stored value outside 0..7 is clamped.
 /// </summary>
-private static int ReadFuel(ItemDrop.ItemData item)=>item.m_customData.TryGetValue(FuelKey,out string text)&&int.TryParse(text,out int charge)?Mathf.Clamp(charge,0,7):0;
+private static int ReadFuel(ItemDrop.ItemData item)=>item.m_customData.TryGetValue(FuelKey,out string text)&&int.TryParse(text,out int charge)?Mathf.Clamp(charge,0,PulsesPerCoal-1):0;
 private static bool SpendFuel(ItemDrop.ItemData item,Inventory backpack,Inventory cargo)
 {
 int charge=ReadFuel(item);
