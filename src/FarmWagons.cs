@@ -270,7 +270,7 @@ namespace Solrenia.FieldArtillery
 		private float spin;
 		private float nextCollect;
 		private float nextNotice;
-		private float lastTurn;
+		private float lastHeading;
 		private bool tracking;
 		private bool visibleLowered;
 
@@ -366,14 +366,14 @@ namespace Solrenia.FieldArtillery
 			// The working point lies 1.9 m behind the wagon's pivot, on the side away from the
 			// hitch.
 			Vector3 body = transform.position - forward * 1.9f;
-			float turn = Mathf.Atan2(forward.x, forward.z) * Mathf.Rad2Deg;
+			float heading = Mathf.Atan2(forward.x, forward.z) * Mathf.Rad2Deg;
 			// The first step after a restart only records a baseline.
 			if (!tracking)
 			{
 				tracking = true;
 				lastPosition = body;
 				advance = 0f;
-				lastTurn = turn;
+				lastHeading = heading;
 				return;
 			}
 			Vector3 step = Vector3.ProjectOnPlane(body - lastPosition, Vector3.up);
@@ -382,8 +382,8 @@ namespace Solrenia.FieldArtillery
 			float traveled = Vector3.Dot(step, forward);
 			// A heading change over 18 degrees in one step, or a jump over 2 m, drops the distance
 			// built up so far. No rows are laid across sharp turns or teleports.
-			float turned = Mathf.Abs(Mathf.DeltaAngle(lastTurn, turn));
-			lastTurn = turn;
+			float turned = Mathf.Abs(Mathf.DeltaAngle(lastHeading, heading));
+			lastHeading = heading;
 			if (turned > 18f || step.sqrMagnitude > 4f)
 			{
 				advance = 0f;

@@ -493,10 +493,10 @@ namespace Solrenia.FieldArtillery
         internal static int Store(Inventory inventory, ItemDrop.ItemData item, int requested)
         {
             if (requested <= 0) return 0;
-            ItemDrop.ItemData.SharedData define = item.m_shared;
+            ItemDrop.ItemData.SharedData shared = item.m_shared;
             // Example: 2 empty slots with a max stack of 50, plus 12 free in partial stacks, gives
             // a capacity of 112.
-            int capacity = inventory.GetEmptySlots() * define.m_maxStackSize + inventory.FindFreeStackSpace(define.m_name, item.m_worldLevel);
+            int capacity = inventory.GetEmptySlots() * shared.m_maxStackSize + inventory.FindFreeStackSpace(shared.m_name, item.m_worldLevel);
             int amount = Mathf.Min(requested, capacity);
             if (amount <= 0) return 0;
             // A clone is added so the world drop's own item data is not altered. It is added
@@ -504,9 +504,9 @@ namespace Solrenia.FieldArtillery
             ItemDrop.ItemData copy = item.Clone();
             copy.m_stack = amount;
             copy.m_equipped = false;
-            int before = inventory.CountItems(define.m_name, item.m_quality, false);
+            int before = inventory.CountItems(shared.m_name, item.m_quality, false);
             // If AddItem reports failure, the count difference still captures any partial add.
-            return inventory.AddItem(copy) ? amount : inventory.CountItems(define.m_name, item.m_quality, false) - before;
+            return inventory.AddItem(copy) ? amount : inventory.CountItems(shared.m_name, item.m_quality, false) - before;
         }
     }
 }

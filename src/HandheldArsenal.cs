@@ -104,10 +104,10 @@ namespace Solrenia.FieldArtillery
         private static void RegisterItems(ObjectDB __instance)
         {
             var template = __instance.GetItemPrefab("CrossbowArbalest") ?? __instance.GetItemPrefab("Arbalest");
-            var workbench = __instance.GetItemPrefab("Hammer");
-            if (template == null || workbench == null) return;
+            var hammer = __instance.GetItemPrefab("Hammer");
+            if (template == null || hammer == null) return;
             if (ZNetScene.instance != null) EnsureBullet(ZNetScene.instance);
-            var stations = workbench.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces;
+            var stations = hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces;
             foreach (var weapon in Weapons)
             {
                 if (!Prefabs.TryGetValue(weapon.Id, out var item))
@@ -118,35 +118,35 @@ namespace Solrenia.FieldArtillery
                 // The cached clone is reused across ObjectDB instances, so it may be missing from
                 // this instance's list.
                 if (!__instance.m_items.Contains(item)) __instance.m_items.Add(item);
-                var projectile = item.GetComponent<ItemDrop>().m_itemData;
+                var data = item.GetComponent<ItemDrop>().m_itemData;
                 if (weapon.Ammo == Magazine)
                 {
                     // Magazine weapons borrow the stock iron bolt projectile, and only when
                     // BoltIron exists and has one.
                     if (__instance.GetItemPrefab("BoltIron")?.GetComponent<ItemDrop>().m_itemData.m_shared.m_attack.m_attackProjectile is { } stockBolt)
-                        projectile.m_shared.m_attack.m_attackProjectile = stockBolt;
+                        data.m_shared.m_attack.m_attackProjectile = stockBolt;
                 }
                 else if (!weapon.IsCrossbow && bulletPrefab != null)
                 {
-                    projectile.m_shared.m_attack.m_attackProjectile = weapon.Projectiles > 1 ? pelletPrefab : bulletPrefab;
+                    data.m_shared.m_attack.m_attackProjectile = weapon.Projectiles > 1 ? pelletPrefab : bulletPrefab;
                     // The list is replaced rather than edited because the shallow-copied
                     // SharedData still points at the template's EffectList. Only the camera shake
                     // is kept.
-                    projectile.m_shared.m_triggerEffect = new EffectList
+                    data.m_shared.m_triggerEffect = new EffectList
                     {
-                        m_effectPrefabs = projectile.m_shared.m_triggerEffect.m_effectPrefabs
+                        m_effectPrefabs = data.m_shared.m_triggerEffect.m_effectPrefabs
                             .Where(effect => effect.m_prefab?.name == "fx_swing_camshake").ToArray()
                     };
                 }
                 RegisterRecipe(__instance, item, weapon.Station, weapon.Cost, stations);
             }
 
-            var log = __instance.GetItemPrefab("Wood");
-            if (log != null)
+            var wood = __instance.GetItemPrefab("Wood");
+            if (wood != null)
             {
                 if (!Prefabs.TryGetValue(Magazine, out var magazine))
                 {
-                    magazine = CloneItem(log, Magazine, out var shared);
+                    magazine = CloneItem(wood, Magazine, out var shared);
                     shared.m_name = "Flint Bolt Magazine";
                     shared.m_description = "A twenty-bolt cylinder used by both repeating crossbows. One magazine is consumed when a reload finishes.";
                     shared.m_weight = 0.8f;

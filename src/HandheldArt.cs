@@ -22,15 +22,15 @@ internal static class HandheldArt
             .FirstOrDefault(renderer => renderer.sharedMaterial?.mainTexture?.name == "bolts_d");
         foreach (Transform child in attach) child.gameObject.SetActive(false);
 
-        var repeaterFrame = BuildModel(db, host, attach, art + "-frame");
+        var frame = BuildModel(db, host, attach, art + "-frame");
         if (art == "bronze-handcannon" || art == "silver-revolver")
-            repeaterFrame.transform.localPosition = new Vector3(0f, 0.07f, 0.105f);
+            frame.transform.localPosition = new Vector3(0f, 0.07f, 0.105f);
         // A bolt weapon with no "bolts_d" mesh gets neither a loaded bolt nor a muzzle point.
         loader.enabled = boltWeapon && boltMesh != null;
         if (loader.enabled)
         {
-            var boltChannel = new GameObject("Loaded bolt") { layer = repeaterFrame.layer };
-            boltChannel.transform.SetParent(repeaterFrame.transform, false);
+            var boltChannel = new GameObject("Loaded bolt") { layer = frame.layer };
+            boltChannel.transform.SetParent(frame.transform, false);
             boltChannel.transform.localPosition = art switch
             {
                 "flint-light-repeater" => new Vector3(0f, 0.067f, 0.323f),
@@ -44,13 +44,13 @@ internal static class HandheldArt
             boltChannel.SetActive(false);
             // An empty object as the unloaded state leaves only the frame showing.
             loader.m_unloaded = new GameObject("Unloaded bolt channel");
-            loader.m_unloaded.transform.SetParent(repeaterFrame.transform, false);
+            loader.m_unloaded.transform.SetParent(frame.transform, false);
             loader.m_loaded = boltChannel;
         }
         else if (!boltWeapon)
         {
             var muzzle = new GameObject("Field Artillery muzzle").transform;
-            muzzle.SetParent(repeaterFrame.transform, false);
+            muzzle.SetParent(frame.transform, false);
             muzzle.localPosition = art switch
             {
                 "bronze-handcannon" => new Vector3(0f, 0.024f, 0.248f),
@@ -66,8 +66,8 @@ internal static class HandheldArt
     {
         // Stock renderers and colliders are disabled before the new model is added, so the model's
         // own box collider stays on.
-        foreach (var staticRenderer in item.GetComponentsInChildren<Renderer>(true)) staticRenderer.enabled = false;
-        foreach (var staticCollider in item.GetComponentsInChildren<Collider>(true)) staticCollider.enabled = false;
+        foreach (var stockRenderer in item.GetComponentsInChildren<Renderer>(true)) stockRenderer.enabled = false;
+        foreach (var stockCollider in item.GetComponentsInChildren<Collider>(true)) stockCollider.enabled = false;
         var magazine = BuildModel(db, host, item.transform, "flint-bolt-magazine-frame");
         magazine.transform.localRotation = Quaternion.Euler(90f, 0f, 0f);
         magazine.transform.localPosition = Vector3.up * 0.075f;

@@ -169,12 +169,12 @@ namespace Solrenia.FieldArtillery
 			foreach(var pair in source.Tints) paints.TryAdd(pair.Key,pair.Value);
 			// The Puckle and Gatling use the Maxim's belt mesh and icon, which are read from the
 			// Maxim's assets. The Pak registers with the plain host because it feeds Heavy Ammo.
-			var host3=new MaximAmmoHost(host,maximHost);
-			Guns.Register(host3,Make(Puckle,"puckle","Silver Puckle Gun",
+			var beltHost=new MaximAmmoHost(host,maximHost);
+			Guns.Register(beltHost,Make(Puckle,"puckle","Silver Puckle Gun",
 				"A towable revolving flintlock. One deliberate shot per press.","forge",
 				"Silver:16,RoundLog:16,Crystal:2,LeatherScraps:6",paints,category,
 				new Vector3(.69f,.47f,.14f),1.19f,-1.25f,1.0f,92f,37f,Round(240,110f,1.9f,5f),ammo,8,8,3.2f,true,false,false));
-			Guns.Register(host3,Make(Gatling,"gatling","Black Metal Gatling",
+			Guns.Register(beltHost,Make(Gatling,"gatling","Black Metal Gatling",
 				"A hand-cranked repeating gun. Hold fire to turn the crank and keep the barrels moving.", "forge","BlackMetal:24,RoundLog:22,LinenThread:8",paints,category,
 				new Vector3(.84f,.58f,.03f),1.31f,-1.25f,1.17f,115f,62f,Round(64f,148f,2.6f,1.5f),ammo,300,100,1.65f,true,true,false));
 			Guns.Register(host,Make(Pak,"pak40","Flametal Pak 40",

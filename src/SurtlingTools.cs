@@ -53,23 +53,23 @@ private static void Register(ObjectDB __instance)
 {
 var stock=__instance.GetItemPrefab("CrossbowArbalest");var hammer=__instance.GetItemPrefab("Hammer");
 if(stock==null||hammer==null)return;
-var anvil=hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces;
+var pieces=hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces;
 foreach(var tool in Tools)
 {
 // Each tool prefab is built once and reused when ObjectDB is copied. The Contains check keeps the
 // item list free of duplicates.
 if(tool.Prefab==null)tool.Prefab=BuildTool(__instance,stock,tool);
 if(!__instance.m_items.Contains(tool.Prefab))__instance.m_items.Add(tool.Prefab);
-HandheldArsenal.RegisterRecipe(__instance,tool.Prefab,"forge",tool.Cost,anvil,2);
+HandheldArsenal.RegisterRecipe(__instance,tool.Prefab,"forge",tool.Cost,pieces,2);
 }
 HandheldArsenal.RefreshItems(__instance);
 // Without a scene the hauler step waits; RegisterScene repeats it after ZNetScene.Awake.
 var scene=ZNetScene.instance;if(scene==null)return;
-var cart=scene.GetPrefab("Cart")??anvil.Find(piece=>piece.name=="Cart");
+var cart=scene.GetPrefab("Cart")??pieces.Find(piece=>piece.name=="Cart");
 // The hauler is built only once every cost item exists, because BuildHauler dereferences each item
 // prefab without a null check.
-if(hauler==null&&cart!=null&&HaulerCost.All(cost=>__instance.GetItemPrefab(cost.Item1)!=null))hauler=BuildHauler(__instance,cart,anvil);
-if(hauler!=null&&!anvil.Contains(hauler))anvil.Add(hauler);
+if(hauler==null&&cart!=null&&HaulerCost.All(cost=>__instance.GetItemPrefab(cost.Item1)!=null))hauler=BuildHauler(__instance,cart,pieces);
+if(hauler!=null&&!pieces.Contains(hauler))pieces.Add(hauler);
 // Only prefabs not already registered under their name as this exact object are passed to
 // AddPrefabs.
 host.AddPrefabs(scene,Tools.Select(tool=>tool.Prefab).Append(hauler).Where(asset=>asset!=null&&scene.GetPrefab(asset.name)!=asset));
@@ -185,13 +185,13 @@ public sealed class SurtlingMotor:MonoBehaviour
 {
 [SerializeField]private Transform rotor;
 [SerializeField]private Vector3 axis;[SerializeField]private int toolHash;
-private ZNetView player;private Quaternion rest;private float angle,rpm;private bool running;private AudioSource sound;
+private ZNetView playerView;private Quaternion rest;private float angle,rpm;private bool running;private AudioSource sound;
 internal void Configure(Transform part,Vector3 rotationAxis,int hash){rotor=part;axis=rotationAxis;toolHash=hash;}
 private void Start()
 {
 // Without a Player parent or a rotor there is nothing to drive, so the component switches itself
 // off.
-player=GetComponentInParent<Player>()?.GetComponent<ZNetView>();if(player==null||rotor==null){enabled=false;return;}
+playerView=GetComponentInParent<Player>()?.GetComponent<ZNetView>();if(playerView==null||rotor==null){enabled=false;return;}
 rest=rotor.localRotation;
 var stock=ZNetScene.instance?.GetPrefab("sfx_build_hammer_metal")?.GetComponentInChildren<ZSFX>(true);
 var clip=stock?.m_audioClips?.FirstOrDefault();
@@ -203,7 +203,7 @@ sound.outputAudioMixerGroup=stock.GetComponent<AudioSource>()?.outputAudioMixerG
 }
 private void Update()
 {
-var zdo=player.IsValid()?player.GetZDO():null;
+var zdo=playerView.IsValid()?playerView.GetZDO():null;
 // The player must also still hold this tool in either hand. A stale motor value left over after a
 // weapon swap then cannot spin a tool that is no longer held.
 bool spinning=zdo!=null&&zdo.GetInt(SurtlingTools.MotorKey)==toolHash&&(zdo.GetInt(ZDOVars.s_rightItem)==toolHash||zdo.GetInt(ZDOVars.s_leftItem)==toolHash);
