@@ -361,8 +361,7 @@ namespace Solrenia.FieldArtillery
 				tracking = false;
 				return;
 			}
-			Vector3 forwardVector = Vector3.ProjectOnPlane(wagon.m_attachPoint.position - transform.position, Vector3.up);
-			Vector3 forward = forwardVector.normalized;
+			Vector3 forward = Vector3.ProjectOnPlane(wagon.m_attachPoint.position - transform.position, Vector3.up).normalized;
 			// The working point lies 1.9 m behind the wagon's pivot, on the side away from the
 			// hitch.
 			Vector3 body = transform.position - forward * 1.9f;

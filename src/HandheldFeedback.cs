@@ -47,13 +47,12 @@ namespace Solrenia.FieldArtillery
         /// never appear here.
         /// </summary>
         private static readonly List<GameObject> Prefabs = new List<GameObject>();
-        internal static System.Collections.Generic.IEnumerable<GameObject> NetworkPrefabs { get { return Prefabs; } }
+        internal static IEnumerable<GameObject> NetworkPrefabs { get { return Prefabs; } }
 
         internal static void Apply(Harmony harmony)
         {
-            // The postfix is named by string because PlayShot is private; it adds effects after
-            // the vanilla projectile code has run.
-            harmony.Patch(AccessTools.Method(typeof(Attack), "ProjectileAttackTriggered"), postfix: new HarmonyMethod(typeof(HandheldFeedback), "PlayShot"));
+            // The postfix adds effects after the vanilla projectile code has run.
+            harmony.Patch(AccessTools.Method(typeof(Attack), "ProjectileAttackTriggered"), postfix: new HarmonyMethod(typeof(HandheldFeedback), nameof(PlayShot)));
             // A prefix that returns false skips the vanilla sound; returning true leaves it
             // playing.
             harmony.Patch(AccessTools.Method(typeof(AnimationEffect), "Effect"), prefix: new HarmonyMethod(typeof(HandheldFeedback), nameof(ReplaceReloadSound)));

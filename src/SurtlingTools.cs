@@ -68,7 +68,7 @@ var scene=ZNetScene.instance;if(scene==null)return;
 var cart=scene.GetPrefab("Cart")??pieces.Find(piece=>piece.name=="Cart");
 // The hauler is built only once every cost item exists, because BuildHauler dereferences each item
 // prefab without a null check.
-if(hauler==null&&cart!=null&&HaulerCost.All(cost=>__instance.GetItemPrefab(cost.Item1)!=null))hauler=BuildHauler(__instance,cart,pieces);
+if(hauler==null&&cart!=null&&HaulerCost.All(cost=>__instance.GetItemPrefab(cost.Item)!=null))hauler=BuildHauler(__instance,cart,pieces);
 if(hauler!=null&&!pieces.Contains(hauler))pieces.Add(hauler);
 // Only prefabs not already registered under their name as this exact object are passed to
 // AddPrefabs.
@@ -100,7 +100,7 @@ var piece=freshHauler.GetComponent<Piece>();piece.m_name="Surtling Hauler";
 piece.m_description="A furnace-topped cargo cart with a light hitch. Picked-up harvests go straight into its cargo hold while towing.";
 piece.m_category=Piece.PieceCategory.Crafting;
 piece.m_craftingStation=pieces.Find(prefab=>prefab.name=="piece_workbench")?.GetComponent<CraftingStation>();
-piece.m_resources=HaulerCost.Select(cost=>new Piece.Requirement{m_resItem=db.GetItemPrefab(cost.Item1).GetComponent<ItemDrop>(),m_amount=cost.Amount,m_recover=true}).ToArray();
+piece.m_resources=HaulerCost.Select(cost=>new Piece.Requirement{m_resItem=db.GetItemPrefab(cost.Item).GetComponent<ItemDrop>(),m_amount=cost.Amount,m_recover=true}).ToArray();
 var cart=freshHauler.GetComponent<Vagon>();cart.m_name=piece.m_name;cart.m_baseMass=12;cart.m_itemWeightMassFactor=.08f;cart.m_playerExtraPullMass=0;
 cart.m_detachDistance=3.65f;cart.m_attachPoint.localPosition=new(cart.m_attachPoint.localPosition.x,.68f,cart.m_attachPoint.localPosition.z);
 cart.m_container.m_name="Surtling Hauler Cargo";cart.m_container.m_width=8;cart.m_container.m_height=4;
