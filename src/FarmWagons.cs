@@ -172,7 +172,7 @@ namespace Solrenia.FieldArtillery
 			// The sender must own the wagon, the wagon must be this implement's design, and it
 			// must be within 20 m of the target (squared, 400).
 			return zdo != null && zdo.GetOwner() == sender &&
-				zdo.GetPrefab() == StringExtensionMethods.GetStableHashCode(Designs[(int)implement].Id) &&
+				zdo.GetPrefab() == Designs[(int)implement].Id.GetStableHashCode() &&
 				(zdo.GetPosition() - target).sqrMagnitude <= 20f * 20f;
 		}
 

@@ -336,7 +336,7 @@ namespace Solrenia.FieldArtillery
     {
         private const string CollectorKey = "solrenia.fieldartillery.harvest.collector";
         private const float CollectRadius = 15f;
-        private static readonly int ToolHit = StringExtensionMethods.GetStableHashCode("solrenia.fieldartillery.harvest.hit");
+        private static readonly int ToolHit = "solrenia.fieldartillery.harvest.hit".GetStableHashCode();
         private static int hitMask;
         private static List<ItemDrop> worldDrops;
         private static ZDOID dropCollector;
